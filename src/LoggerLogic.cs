@@ -35,6 +35,9 @@ namespace Digitizer.LoggerTool
         public string SevrityFilterFilePath { get; set; }
         public IList<string> MappingFilesPaths { get; set; }
         public int CapturingTimout { get; set; }
+        public byte? TelemetryActivity { get; set; }
+        public byte? TelemetrySending { get; set; }
+        public uint? TelemetrySendingTimeout { get; set; }
         public MessagesManagement.MessagesManager Manager { get; private set; }
 
         public LoggerLogic(HostTelemetryClient telemetryClient)
@@ -44,19 +47,24 @@ namespace Digitizer.LoggerTool
 
         /// <summary>
         /// Steps run in order and stop at the first failure, leaving rc at that step's error; the
-        /// filter file is parsed before the manager exists, but filters are sent only after it is
-        /// created.
+        /// filter file, when one is set, is parsed before the manager exists, but filters are sent
+        /// only after it is created.
         /// </summary>
         public bool ConfigureLogger(ref AccessNcpTransport device, out int rc, ref List<IWrapper> wrapList) 
         {
             rc = 0;
 
-            if (!SetSeveritiesFilter(out rc))
+            if (this.SevrityFilterFilePath != null && !SetSeveritiesFilter(out rc))
             {
                 return false;
             }
 
             if (!CreateManager(ref device, out rc, ref wrapList))
+            {
+                return false;
+            }
+
+            if (!ConfigureTelemetryActivity(out rc, this.TelemetryActivity, this.TelemetrySending, this.TelemetrySendingTimeout))
             {
                 return false;
             }
@@ -70,8 +78,7 @@ namespace Digitizer.LoggerTool
         }
 
         /// <summary>
-        /// A null file path makes XDocument.Load throw, so this also fails
-        /// (SeverityFilterFileError) when no filter path was set.
+        /// Runs only when a filter path is set; telemetry may run without one.
         /// </summary>
         private bool SetSeveritiesFilter(out int rc)
         {
@@ -80,8 +87,6 @@ namespace Digitizer.LoggerTool
             try
             {
                 var doc = XDocument.Load(this.SevrityFilterFilePath);
-                // The query is lazy: a bad attribute value throws later, when the filter is
-                // enumerated in ConfigureSeverityFilter, not inside this try block.
                 _severitiesFilter = doc
                                     .Descendants()
                                     .Where(descendant => descendant.Name == "Filter")
@@ -90,7 +95,8 @@ namespace Digitizer.LoggerTool
                                                                     ModuleId = Convert.ToByte(descendant.Attribute("ModuleId").Value.Substring(2), 16),
                                                                     Severity = Convert.ToByte(descendant.Attribute("Severity").Value.Substring(2), 16),
                                                                     Mode = Convert.ToByte(descendant.Attribute("Mode").Value.Substring(2, 2), 16)
-                                                                });
+                                                                })
+                                    .ToList();
                 return true;
             }
             catch (Exception ex)

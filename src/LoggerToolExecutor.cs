@@ -90,6 +90,9 @@ namespace Digitizer.LoggerTool
                 DeviceIndex = this._options.DeviceIndex,
                 Source = this._source.GetValueOrDefault(),
                 CapturingTimout = this._options.CapturingTimeout,
+                TelemetryActivity = this._options.TelemetryActivity,
+                TelemetrySending = this._options.TelemetrySending,
+                TelemetrySendingTimeout = this._options.TelemetrySendingTimeout,
             };
             
             int rc;

@@ -67,6 +67,22 @@ namespace Digitizer.LoggerTool.Tests
             Assert.Contains("Pen down", File.ReadAllText(log));
         }
 
+        [Theory]
+        [InlineData("1", true)]
+        [InlineData("0", false)]
+        public void TelemetryCaptureLogsTheMappedMessagesWhileTheActivityIsOn(string activity, bool logged)
+        {
+            WriteInputs(_folder);
+            var logPath = Path.Combine(_folder, "Telemetry.txt");
+
+            Assert.Equal(0, Run("--LogsSource", "Telemetry",
+                                "--TelemetryActivity", activity, "--TelemetrySending", "1", "--TelemetrySendingTimeout", "100",
+                                "--LoggerCapturingTimout", "300",
+                                "--LoggerOutputLogFilePath", logPath));
+
+            Assert.Equal(logged, File.ReadAllText(logPath).Contains("Battery level"));
+        }
+
         [Fact]
         public async Task CaptureWithoutTimeoutEndsOnStopLogger()
         {
@@ -88,11 +104,14 @@ namespace Digitizer.LoggerTool.Tests
         {
             WriteInputs(_folder);
             File.WriteAllText("Foreign.xml", @"<LoggerSevirityFilter><Filter ModuleId=""0x09"" Severity=""0x01"" Mode=""0x01""/></LoggerSevirityFilter>");
+            File.WriteAllText("Bad.xml", @"<LoggerSevirityFilter><Filter ModuleId=""0xZZ"" Severity=""0x01"" Mode=""0x01""/></LoggerSevirityFilter>");
 
             Assert.Equal((int)LoggerErrors.UnknownLogsSource, Run("--LogsSource", "Nope"));
             Assert.Equal((int)LoggerErrors.MappingFileError, Run("--LogsSource", "AuditLog", "--MappingFilesPaths", "Missing.xml"));
             Assert.Equal((int)LoggerErrors.SeverityFilterSetConfigurationError, Run("--LogsSource", "AuditLog", "--AuditLogSevrityFilterFilePath", "Foreign.xml"));
             Assert.Equal((int)LoggerErrors.MessagesManagerCreationFailure, Run("--LogsSource", "AuditLog", "-s", "1"));
+            Assert.Equal((int)LoggerErrors.InvalidTelemetryConfigurationValues, Run("--LogsSource", "Telemetry", "--TelemetryActivity", "1", "--TelemetrySending", "1"));
+            Assert.Equal((int)LoggerErrors.SeverityFilterFileError, Run("--LogsSource", "AuditLog", "--AuditLogSevrityFilterFilePath", "Bad.xml"));
             Environment.SetEnvironmentVariable("NCP_DEVICE_FILE", null);
             Assert.Equal((int)LoggerErrors.DeviceConnectionError, Run("--LogsSource", "AuditLog"));
         }
