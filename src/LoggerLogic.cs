@@ -133,7 +133,7 @@ namespace Digitizer.LoggerTool
         {
             rc = 0;
 
-            var configurationParams = new[] { (uint?)telemetryActivity, (uint?)telemetrySending, (uint?)telemetrySendingTimeout };
+            var configurationParams = new[] { telemetryActivity, telemetrySending, telemetrySendingTimeout };
             var numberOfTelemetryConfigurationParams = configurationParams.Count(value => value != null);
             // If the manager has no activity configurator, the values are ignored and the call
             // still succeeds.
