@@ -206,7 +206,7 @@ namespace Digitizer.LoggerTool
                     if (_options.SevrityFilterFilePath == null)
                     {
                         _log.Error("No input files at ToolBoxOne folder: " + Directory.GetCurrentDirectory() + " , search pattern:LoggerSevirityFilter.xml");
-                        rc = (int)LoggerErrors.MappingFileError;
+                        rc = (int)LoggerErrors.SeverityFilterFileError;
                         _telemetryClient?.TrackEvent("MissingFiles");
                     }
                     break;
