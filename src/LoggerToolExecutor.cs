@@ -146,6 +146,7 @@ namespace Digitizer.LoggerTool
                 rc = (int)LoggerErrors.Fatal;
                 _log.Fatal($"Exception thrown: {ex}");
                 _telemetryClient.TrackException(ex);
+                this._logic.Manager?.Dispose();
             }
 
             if (rc != 0)
